@@ -1,4 +1,5 @@
 using System.Text.Json;
+using NAudio.Wave;
 using StageMaster.Audio;
 using StageMaster.Server;
 using NAudioMediaFoundationReader = NAudio.Wave.MediaFoundationReader;
