@@ -1,8 +1,105 @@
 using System.Globalization;
 using StageMaster.Audio;
 using StageMaster.Diagnostics;
+using StageMaster.Output;
+using StageMaster.Server;
 
 namespace StageMaster.Cli;
+
+/// <summary>
+/// エントリポイント。先頭の引数でジョブを選ぶ（無ければファイル再生）。
+/// </summary>
+public static class Program
+{
+    private const string Usage =
+        "usage: StageMaster <file> [flags…] [--track <file> [flags…]]… | --server | --input | --mixdown <spec.json>"
+        + " | --extract-audio <video> <from> <to> <out.wav> | --test-tone <channels> <seconds> <out.wav>";
+
+    public static int Main(string[] args)
+    {
+        if (args.Length == 0)
+        {
+            Console.Error.WriteLine(Usage);
+            return 1;
+        }
+
+        try
+        {
+            return args[0] switch
+            {
+                "--server" => new PlaybackServer().Run(),
+                "--input" => new InputRecorder().Run(),
+                "--mixdown" => OfflineCommands.Mixdown(args),
+                "--extract-audio" => OfflineCommands.ExtractAudio(args),
+                "--test-tone" => TestTone(args),
+                _ => Play(CommandLineParser.Parse(args)),
+            };
+        }
+        catch (Exception e) when (e is CommandLineException or EngineException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    /// <summary>既定の出力デバイスで全トラックを再生し、最長のトラックが終わるまで待つ。</summary>
+    private static int Play(IReadOnlyList<TrackSpec> specs)
+    {
+        var (output, mixer) = AudioOutputFactory.OpenWithMixer(null!);
+        using (output)
+        {
+            var session = new PlaybackSession("cli");
+            var reader = new NAudioFileReader();
+            for (var i = 0; i < specs.Count; i++)
+            {
+                var spec = specs[i];
+                var track = new AudioTrack(i + 1)
+                {
+                    GainDb = spec.GainDb,
+                    FadeInMode = spec.Fade,
+                    FadeOutMode = spec.Fade,
+                    ChannelMap = spec.ChannelMap,
+                };
+                track.Prepare(spec.Segments, mixer.Format, reader);
+                session.Add(track);
+            }
+
+            using var ended = new ManualResetEventSlim();
+            session.EndOfFile = ended.Set;
+            mixer.Add(session);
+            output.Start();
+            session.Play();
+            ended.Wait();
+        }
+
+        return 0;
+    }
+
+    private static int TestTone(string[] args)
+    {
+        if (args.Length < 4
+            || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var channels)
+            || !double.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
+        {
+            Console.Error.WriteLine("usage: --test-tone <channels> <seconds> <out.wav>");
+            return 1;
+        }
+
+        try
+        {
+            TestToneGenerator.Generate(channels, seconds, args[3]);
+        }
+        catch (ArgumentOutOfRangeException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+
+        foreach (var line in TestToneGenerator.DescribeGeneration(channels, seconds, args[3]))
+            Console.WriteLine(line);
+        return 0;
+    }
+}
 
 /// <summary>
 /// CLI の引数パース。純ロジックをテスト可能にするため static ヘルパーをここに置く。
