@@ -30,9 +30,9 @@ public class RulesTests
         Assert.Equal((1.0, 0.0), (specs[0].Segments[0].InTime, specs[0].Segments[0].FadeOutTime));
         Assert.Equal((2.0, 0.5), (specs[0].Segments[1].InTime, specs[0].Segments[1].FadeOutTime));
         Assert.Equal((-3f, FadeMode.SlowIn), (specs[0].GainDb, specs[0].Fade));
-        Assert.Equal([2, 3], specs[0].ChannelMap);
+        Assert.Equal([2, 3], specs[0].ChannelMap!);
         Assert.Equal((0f, 1.0), (specs[1].GainDb, specs[1].Segments[0].PostTime));
-        Assert.Equal([0], specs[1].ChannelMap);
+        Assert.Equal([0], specs[1].ChannelMap!);
         Assert.Null(CommandLineParser.Parse([a]).Single().ChannelMap);
 
         string[][] refused =
