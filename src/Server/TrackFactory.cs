@@ -49,12 +49,13 @@ public static class TrackFactory
 
         if (def.Pan is { } pan)
         {
-            // A keyframe without its own gain gets 0 dB.
+            // A keyframe without its own gain holds the previous keyframe's; the first one gets 0 dB.
+            float held = 0;
             track.PanKeyframes =
-                [.. pan.Keyframes.Select(k => new PanKeyframe(k.Time, k.Lr, k.Fb, k.Gain ?? 0))];
+                [.. pan.Keyframes.Select(k => new PanKeyframe(k.Time, k.Lr, k.Fb, held = k.Gain ?? held))];
             track.PanCurveMode = FadeModeParser.Parse(pan.Curve);
-            // JSON は 1 起点、エンジンは 0 起点。
-            track.PanBackChannelStart = pan.BackChannelStart is { } sb ? sb - 1 : null;
+            // JSON は 1 起点、エンジンは 0 起点。省略時の奥ペアはエンジンの 2,3。
+            track.PanBackChannelStart = pan.BackChannelStart is { } sb ? sb - 1 : 2;
         }
 
         return track;

@@ -1,6 +1,7 @@
 using NAudio.Wave;
 using StageMaster.Audio;
 using StageMaster.Cli;
+using StageMaster.Server;
 using static StageMaster.Tests.Support;
 
 namespace StageMaster.Tests;
@@ -102,6 +103,17 @@ public class RulesTests
         Assert.Equal([-1f, 0f, 1f], pan.Lr);
         Assert.Equal(0.5012f, pan.Gain[2], 3);
         Assert.Null(PanCurve.MakeLrFb([], FadeMode.Linear, 3, 2));
+
+        // From the JSON: the back pair defaults to 2,3 and a keyframe without gain holds the -12 dB before it.
+        var json = new TrackJson
+        {
+            Pan = new PanJson { Keyframes = [new() { Time = 0, Fb = 1, Gain = -12 }, new() { Time = 0.5, Fb = 1 }] },
+            Segments = [new() { File = "x" }],
+        };
+        var track = TrackFactory.Create(1, json);
+        track.Prepare(TrackFactory.ToSegments(json), new HwFormat(4, 1000), new ConstantReader(1, 1000));
+        var back = track.TimelineBuffer!.AsSpan(900 * 4, 4).ToArray().Select(v => MathF.Round(v, 3));
+        Assert.Equal([0f, 0f, 0.178f, 0.178f], back);
     }
 
     [Fact]
