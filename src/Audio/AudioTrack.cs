@@ -200,13 +200,13 @@ namespace StageMaster.Audio
             // The fade-out gets at most what the fade-in leaves, so the two never overlap.
             int fadeOutFrames = Math.Min((int)(segment.FadeOutTime * sr), audioFrames - fadeInFrames);
 
+            // A missing gain borrows the other one, so setting only InGainDb gives a flat body
+            // at that level instead of a ramp to 0 dB.
+            float effIn = segment.InGainDb ?? segment.OutGainDb ?? 0f;
+            float effOut = segment.OutGainDb ?? segment.InGainDb ?? 0f;
+
             if (fadeInFrames > 0 || fadeOutFrames > 0)
             {
-                // A missing gain borrows the other one, so setting only InGainDb gives a flat body
-                // at that level instead of a ramp to 0 dB.
-                float effIn = segment.InGainDb ?? segment.OutGainDb ?? 0f;
-                float effOut = segment.OutGainDb ?? segment.InGainDb ?? 0f;
-
                 // フェード中は本編ゲインを使わず専用カーブに切り替える。
                 int bodyLen = audioFrames - fadeInFrames - fadeOutFrames;
                 var envelope = new float[audioFrames];
@@ -229,9 +229,9 @@ namespace StageMaster.Audio
             }
             else if (inGainDb != 0 || outGainDb != 0)
             {
-                float[] rampEnv = FadeCurve.Make(audioFrames, FadeInMode, inGainDb, outGainDb);
+                float[] rampEnv = FadeCurve.Make(audioFrames, FadeInMode, effIn, effOut);
                 ApplyEnvelope(hwBuf, hwCh, preFrames, audioFrames, audioFileCh, rampEnv);
-                Log.D($"[Track {Id}] Ramp[{FadeInMode.ToRawValue()}]: gainDB{inGainDb:+0.0;-0.0}dB→gainDB{outGainDb:+0.0;-0.0}dB");
+                Log.D($"[Track {Id}] Ramp[{FadeInMode.ToRawValue()}]: gainDB{effIn:+0.0;-0.0}dB→gainDB{effOut:+0.0;-0.0}dB");
             }
 
             if (segment.PreTime > 0 || segment.PostTime > 0)

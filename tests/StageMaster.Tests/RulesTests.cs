@@ -71,6 +71,12 @@ public class RulesTests
         Assert.Equal((0f, 0f, 1f, 0f), (buffer[199 * 2 + 1], buffer[200 * 2 + 1], buffer[350 * 2 + 1], buffer[800 * 2 + 1]));
         Assert.InRange(buffer[250 * 2 + 1], 0.4f, 0.6f);
 
+        // Without fades a lone in gain holds over the whole cut, as it does over the body between fades.
+        var held = new AudioTrack(3);
+        held.Prepare([new FileSegment { FilePath = "x", InGainDb = -6 }], hw, reader);
+        Assert.Equal(0.5012f, held.TimelineBuffer![0], 3);
+        Assert.Equal(0.5012f, held.TimelineBuffer![999 * 2], 3);
+
         // Segments join in order; channels mapped outside the hardware are dropped.
         var joined = new AudioTrack(2) { ChannelMap = [5] };
         joined.Prepare([new FileSegment { FilePath = "x" }, new FileSegment { FilePath = "y", OutTime = 0.5 }], hw, reader);
