@@ -635,11 +635,11 @@ public sealed class PlaybackServer
     private void OnSessionEnded(string name)
     {
         // TrySetEof makes this fire at most once per play or seek, even if the end is reported
-        // repeatedly. Sessions that were stopped or not playing are ignored.
+        // repeatedly. Sessions that were stopped or not playing are ignored. Playing stays set, so
+        // a seek back from the end brings time-pos and eof again.
         if (!_sessions.TryGetValue(name, out var server) || !server.Playing || !server.TrySetEof())
             return;
 
-        server.Playing = false;
         EmitSilentMasterMeter(name);
         var ev = EventEmitter.Event("eof");
         ev["session"] = name;

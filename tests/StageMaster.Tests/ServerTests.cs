@@ -129,15 +129,20 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
-    public void Eof_ComesOncePerPlayAndNotAfterStop()
+    public void Eof_ComesOncePerPlayOrSeekBackAndNotAfterStop()
     {
         _server.Send(Load("s", TwoTracks), """{"command":"play","session":"s"}""");
         _server.Next("eof");
         Assert.DoesNotContain(_server.During(400), e => (string?)e["event"] == "eof");
+        // Seeking back from the end plays on: time-pos again, then one more eof.
+        _server.Send("""{"command":"seek","session":"s","time":0}""");
+        _server.Next("time-pos");
+        _server.Next("eof");
         _server.Send("""{"command":"play","session":"s"}""");
         _server.Next("eof");
-        _server.Send("""{"command":"play","session":"s"}""", """{"command":"stop","session":"s"}""");
-        Assert.DoesNotContain(_server.During(1000), e => (string?)e["event"] == "eof");
+        _server.Send("""{"command":"play","session":"s"}""", """{"command":"stop","session":"s"}""", """{"command":"seek","session":"s","time":0.3}""");
+        _server.Next("ack", e => (string?)e["command"] == "seek");
+        Assert.DoesNotContain(_server.During(1000), e => (string?)e["event"] is "eof" or "time-pos");
     }
 
     [Fact]
