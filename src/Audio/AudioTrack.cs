@@ -189,8 +189,9 @@ namespace StageMaster.Audio
                     // envelope.
                     if (hwChIdx < 0 || hwChIdx >= hwCh) continue;
                     for (int f = 0; f < audioFrames; f++)
-                        hwBuf[(preFrames + f) * hwCh + hwChIdx] = file.Samples[(inFrame + f) * fileCh + fileChIdx];
-                    audioFileCh.Add(hwChIdx);
+                        hwBuf[(preFrames + f) * hwCh + hwChIdx] += file.Samples[(inFrame + f) * fileCh + fileChIdx];
+                    // File channels mapped to one hardware channel sum there and share one envelope.
+                    if (!audioFileCh.Contains(hwChIdx)) audioFileCh.Add(hwChIdx);
                 }
             }
 
@@ -297,7 +298,7 @@ namespace StageMaster.Audio
             {
                 if (hwChIdx is not { } env || env < 0 || env >= hwCh) return;
                 for (int f = 0; f < audioFrames; f++)
-                    hwBuf[(preFrames + f) * hwCh + env] = file.Samples[(inFrame + f) * fileCh + srcCh] * gain[f];
+                    hwBuf[(preFrames + f) * hwCh + env] += file.Samples[(inFrame + f) * fileCh + srcCh] * gain[f];
                 audioHwChannels.Add(env);
             }
         }

@@ -82,6 +82,12 @@ public class RulesTests
         joined.Prepare([new FileSegment { FilePath = "x" }, new FileSegment { FilePath = "y", OutTime = 0.5 }], hw, reader);
         Assert.Equal(1500, joined.TotalFrames);
         Assert.All(joined.TimelineBuffer!, v => Assert.Equal(0f, v));
+
+        // Two file channels mapped to one hardware channel sum there under a single fade.
+        var folded = new AudioTrack(4) { ChannelMap = [0, 0] };
+        folded.Prepare([new FileSegment { FilePath = "x", FadeInTime = 0.1 }], hw, new ConstantReader(2, 1000));
+        Assert.InRange(folded.TimelineBuffer![50 * 2], 0.9f, 1.1f);
+        Assert.Equal((2f, 0f), (folded.TimelineBuffer![500 * 2], folded.TimelineBuffer![500 * 2 + 1]));
     }
 
     [Fact]
@@ -120,6 +126,11 @@ public class RulesTests
         track.Prepare(TrackFactory.ToSegments(json), new HwFormat(4, 1000), new ConstantReader(1, 1000));
         var back = track.TimelineBuffer!.AsSpan(900 * 4, 4).ToArray().Select(v => MathF.Round(v, 3));
         Assert.Equal([0f, 0f, 0.178f, 0.178f], back);
+
+        // A back pair that starts on the front right sums both corners on that channel.
+        var shared = new AudioTrack(2) { PanKeyframes = [new PanKeyframe(0, 0, 0)], PanBackChannelStart = 1 };
+        shared.Prepare([new FileSegment { FilePath = "x" }], new HwFormat(4, 1000), new ConstantReader(1, 1000));
+        Assert.Equal([0.5f, 1f, 0.5f, 0f], shared.TimelineBuffer!.AsSpan(0, 4).ToArray());
     }
 
     [Fact]
