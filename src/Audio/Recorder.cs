@@ -23,6 +23,8 @@ public sealed class Recorder : IDisposable
   private string[]? _paths;
   // Start/Stop の直列化専用
   private readonly Lock _startStopGate = new();
+  // Capture の書き込み予約と Stop の _writers 解除を直列化する（短く保持するだけ）
+  private readonly Lock _enqueueGate = new();
   // ファイル I/O はリアルタイムスレッドから直接行わず、専用の I/O スレッドがキューを消化する
   private readonly BlockingCollection<Action> _ioQueue = new();
 
@@ -83,8 +85,9 @@ public sealed class Recorder : IDisposable
   {
     var writers = _writers;
     var paths = _paths;
-    _writers = null;
-    // Cleared before draining the queue so no new writes are queued after the marker below.
+    // Cleared under the gate Capture holds while it enqueues, so every write that saw the writers
+    // is queued before the marker below.
+    using (_enqueueGate.EnterScope()) _writers = null;
     _paths = null; // 以降のキャプチャからの書き込みを止める
     if (writers == null || paths == null) return [];
     // 残りキューの消化後に WAV をクローズする
@@ -105,6 +108,7 @@ public sealed class Recorder : IDisposable
   /// </summary>
   public void Capture(ReadOnlySpan<float> interleaved, int frames, int channelCount)
   {
+    using var scope = _enqueueGate.EnterScope();
     var writers = _writers;
     if (writers == null || frames <= 0) return;
     EnqueueWrite(writers, interleaved, frames, channelCount);
