@@ -136,10 +136,14 @@ public sealed class InputRecorder
             foreach (var d in en.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
                          .OrderBy(x => x.FriendlyName, StringComparer.Ordinal))
             {
-                using var ac = d.CreateAudioClient();
-                var fmt = ac.MixFormat;
-                list.Add(new InDevice($"wasapi:{d.ID}", $"{d.FriendlyName} (WASAPI, {fmt.Channels}ch)",
-                    fmt.Channels, fmt.SampleRate, d.ID == defaultId));
+                try
+                {
+                    using var ac = d.CreateAudioClient();
+                    var fmt = ac.MixFormat;
+                    list.Add(new InDevice($"wasapi:{d.ID}", $"{d.FriendlyName} (WASAPI, {fmt.Channels}ch)",
+                        fmt.Channels, fmt.SampleRate, d.ID == defaultId));
+                }
+                catch (Exception e) { Log.D($"[Input] WASAPI '{d.ID}' を開けません: {e.Message}"); }
             }
         }
         catch (Exception e) { Log.D($"[Input] WASAPI 入力を列挙できません: {e.Message}"); }
@@ -375,7 +379,7 @@ public sealed class InputRecorder
         // The write thread runs jobs in order, so Finish runs only after every append that was
         // queued before it.
         _writeQueue.Add(() => { foreach (var s in done) s.Finish(); flushed.Set(); });
-        flushed.Wait(TimeSpan.FromSeconds(15));
+        flushed.Wait();
 
         var files = new JsonArray(done.Select(s => (JsonNode?)new JsonObject
         {
