@@ -265,10 +265,10 @@ internal sealed class TelopLayout : IDisposable
                 foreach (var r in rubies)
                 {
                     var glyphs = TelopText.Characters(r.Text).Select(Slice).ToList();
-                    // XOf(r.End) includes the spacing after the last base character, except at the
-                    // line end where none follows. It is taken off so the ruby ends where the base
-                    // glyph ends.
-                    var end = XOf(r.End) - (r.End == chars.Count ? 0 : letterSpacing);
+                    // XOf(r.End) includes the spacing after the last base character, at the line
+                    // end too, since DirectWrite adds it after every character. It is taken off so
+                    // the ruby ends where the base glyph ends.
+                    var end = XOf(r.End) - letterSpacing;
                     var starts = TelopText.RubyStarts(glyphs.Select(g => g.Width).ToList(), XOf(r.Start), end);
                     for (var i = 0; i < glyphs.Count; i++)
                     {
