@@ -81,21 +81,30 @@ internal sealed class ExportAudio : IDisposable
         float[]? added = null;
         long addedAt = 0;
         float addedGain = 1;
-        // Mix tracks take priority. When there is a mix, the master track is ignored, and the
-        // added track starts at frame 0 with unity gain.
-        if (spec.Mix is { Tracks.Length: > 0 } mix)
+        try
         {
-            added = OfflineCommands.MixTracks(
-                mix, true, new NAudioFileReader(), ProbeChannels).Samples;
+            // Mix tracks take priority. When there is a mix, the master track is ignored, and the
+            // added track starts at frame 0 with unity gain.
+            if (spec.Mix is { Tracks.Length: > 0 } mix)
+            {
+                added = OfflineCommands.MixTracks(
+                    mix, true, new NAudioFileReader(), ProbeChannels).Samples;
+            }
+            else if (spec.Master is { } master)
+            {
+                // マスター音声は伸張せず、チャンネルを整えて置く。
+                var data = new NAudioFileReader().Read(master.File, SampleRate);
+                added = OriginalAudio.ToStereo(data.Samples, data.ChannelCount);
+                // A negative offset is treated as 0. An offset of 1.25 s gives frame 60000.
+                addedAt = (long)Math.Round(Math.Max(0, master.Offset ?? 0) * SampleRate);
+                addedGain = Linear(master.Gain);
+            }
         }
-        else if (spec.Master is { } master)
+        catch
         {
-            // マスター音声は伸張せず、チャンネルを整えて置く。
-            var data = new NAudioFileReader().Read(master.File, SampleRate);
-            added = OriginalAudio.ToStereo(data.Samples, data.ChannelCount);
-            // A negative offset is treated as 0. An offset of 1.25 s gives frame 60000.
-            addedAt = (long)Math.Round(Math.Max(0, master.Offset ?? 0) * SampleRate);
-            addedGain = Linear(master.Gain);
+            // 重ねる音声を読めなければ、開いた元音声を閉じてから例外を伝播させる
+            original?.Dispose();
+            throw;
         }
 
         // Returns null only when there is neither source nor added audio, which means the video is

@@ -57,13 +57,19 @@ public static class DeviceEnumerator
 
         foreach (var endpoint in SafeWasapiEndpoints())
         {
-            // Channel count comes from the shared-mode mix format, which is the same source
-            // WasapiOutput uses when it opens.
-            using var client = endpoint.CreateAudioClient();
-            int channels = client.MixFormat.Channels;
-            devices.Add(new OutputDevice(id++,
-                DisplayName(endpoint.FriendlyName, OutputBackend.Wasapi, channels),
-                channels, OutputBackend.Wasapi, endpoint.ID));
+            // Only the ID is kept, so each endpoint is released once it has been listed.
+            using var owned = endpoint;
+            try
+            {
+                // Channel count comes from the shared-mode mix format, which is the same source
+                // WasapiOutput uses when it opens.
+                using var client = endpoint.CreateAudioClient();
+                int channels = client.MixFormat.Channels;
+                devices.Add(new OutputDevice(id++,
+                    DisplayName(endpoint.FriendlyName, OutputBackend.Wasapi, channels),
+                    channels, OutputBackend.Wasapi, endpoint.ID));
+            }
+            catch (Exception e) { Log.D($"[Devices] WASAPI '{endpoint.ID}' を開けません: {e.Message}"); }
         }
 
         return devices;

@@ -23,19 +23,19 @@ public sealed class WasapiOutput : IAudioOutput
         _device = device;
         DeviceName = device.FriendlyName;
 
-        // The mix format is read before WasapiOut is created so that Format is fixed for the float
-        // wave format passed to Init.
-        using (var client = device.CreateAudioClient())
-        {
-            var mix = client.MixFormat;
-            Format = new HwFormat(mix.Channels, mix.SampleRate);
-        }
-
-        // If this constructor throws, the device is not disposed, because the try block only
-        // covers Init.
-        _output = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, LatencyMs);
+        // If any step below throws, the output (when created) and the device are disposed before
+        // the exception leaves the constructor.
         try
         {
+            // The mix format is read before WasapiOut is created so that Format is fixed for the
+            // float wave format passed to Init.
+            using (var client = device.CreateAudioClient())
+            {
+                var mix = client.MixFormat;
+                Format = new HwFormat(mix.Channels, mix.SampleRate);
+            }
+
+            _output = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, LatencyMs);
             var waveFormat = WaveFormat.CreateIeeeFloatWaveFormat(
                 (int)Format.SampleRate, Format.ChannelCount);
             _output.Init(new SourceSampleProvider(source, waveFormat).ToWaveProvider());
@@ -44,7 +44,7 @@ public sealed class WasapiOutput : IAudioOutput
         catch
         {
             // Init に失敗したら出力とデバイスを解放してから例外を伝播させる
-            _output.Dispose();
+            _output?.Dispose();
             _device.Dispose();
             throw;
         }
