@@ -136,6 +136,8 @@ public sealed class InputRecorder
             foreach (var d in en.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
                          .OrderBy(x => x.FriendlyName, StringComparer.Ordinal))
             {
+                // Only the ID is kept, so each endpoint is released once it has been listed.
+                using var owned = d;
                 try
                 {
                     using var ac = d.CreateAudioClient();
