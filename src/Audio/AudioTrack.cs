@@ -142,9 +142,8 @@ namespace StageMaster.Audio
             // Frames are truncated, not rounded: an in point of 1.00002 s at 48000 Hz gives frame
             // 48000.
             int inFrame = (int)(segment.InTime * sr);
-            // Despite its name, this holds the length of the cut in frames, not an end position.
-            int outFrame = (int)((outTime - segment.InTime) * sr);
-            double segDuration = outFrame / sr;
+            int cutFrames = (int)((outTime - segment.InTime) * sr);
+            double segDuration = cutFrames / sr;
 
             // The 1 ms tolerance lets fades that fill the whole segment pass despite frame
             // truncation.
@@ -160,21 +159,21 @@ namespace StageMaster.Audio
             int postFrames = (int)(segment.PostTime * sr);
             // Clamped to the frames the file really holds, so an in point near the end cannot read
             // past the samples; the result is never negative.
-            int audioFrames = Math.Max(0, Math.Min(outFrame, file.FrameCount - inFrame));
+            int audioFrames = Math.Max(0, Math.Min(cutFrames, file.FrameCount - inFrame));
             int totalFrames = preFrames + audioFrames + postFrames;
 
             Log.D($"[Track {Id}] {System.IO.Path.GetFileName(segment.FilePath)} {fileCh}ch {(int)sr}Hz {fileDuration:F3}s" +
                 $"  In:{segment.InTime:F3} Out:{outTime:F3} Gain:{GainDb:F1}dB");
 
             var hwBuf = new float[totalFrames * hwCh];
-            var audioFileCh = new List<int>();
+            var audioHwChannels = new List<int>();
 
             // Pan runs only for mono or stereo files; wider files fall through to the plain
             // channel mapping.
             var pan = PanCurve.MakeLrFb(PanKeyframes, PanCurveMode, audioFrames, sr);
             if (pan is { } pv && fileCh <= 2)
             {
-                audioFileCh = FillPanAudio(file, hwBuf, hwCh, preFrames, audioFrames, inFrame, fileCh, pv, audioFileCh);
+                audioHwChannels = FillPanAudio(file, hwBuf, hwCh, preFrames, audioFrames, inFrame, fileCh, pv, audioHwChannels);
             }
             else
             {
@@ -191,7 +190,7 @@ namespace StageMaster.Audio
                     for (int f = 0; f < audioFrames; f++)
                         hwBuf[(preFrames + f) * hwCh + hwChIdx] += file.Samples[(inFrame + f) * fileCh + fileChIdx];
                     // File channels mapped to one hardware channel sum there and share one envelope.
-                    if (!audioFileCh.Contains(hwChIdx)) audioFileCh.Add(hwChIdx);
+                    if (!audioHwChannels.Contains(hwChIdx)) audioHwChannels.Add(hwChIdx);
                 }
             }
 
@@ -222,7 +221,7 @@ namespace StageMaster.Audio
 
                 // Only channels that received audio are scaled; the silence before and after stays
                 // zero.
-                ApplyEnvelope(hwBuf, hwCh, preFrames, audioFrames, audioFileCh, envelope);
+                ApplyEnvelope(hwBuf, hwCh, preFrames, audioFrames, audioHwChannels, envelope);
 
                 string fadeInLog = fadeInFrames > 0 ? $"{segment.FadeInTime:F3}s[{FadeInMode.ToRawValue()}]-∞dB→{(segment.InGainDb ?? 0):+0.0;-0.0}dB" : "なし";
                 string fadeOutLog = fadeOutFrames > 0 ? $"{segment.FadeOutTime:F3}s[{FadeOutMode.ToRawValue()}]{(segment.OutGainDb ?? 0):+0.0;-0.0}dB→-∞dB" : "なし";
@@ -231,7 +230,7 @@ namespace StageMaster.Audio
             else if (inGainDb != 0 || outGainDb != 0)
             {
                 float[] rampEnv = FadeCurve.Make(audioFrames, FadeInMode, effIn, effOut);
-                ApplyEnvelope(hwBuf, hwCh, preFrames, audioFrames, audioFileCh, rampEnv);
+                ApplyEnvelope(hwBuf, hwCh, preFrames, audioFrames, audioHwChannels, rampEnv);
                 Log.D($"[Track {Id}] Ramp[{FadeInMode.ToRawValue()}]: gainDB{effIn:+0.0;-0.0}dB→gainDB{effOut:+0.0;-0.0}dB");
             }
 
@@ -296,10 +295,10 @@ namespace StageMaster.Audio
 
             void Apply(int srcCh, int? hwChIdx, float[] gain)
             {
-                if (hwChIdx is not { } env || env < 0 || env >= hwCh) return;
+                if (hwChIdx is not { } hw || hw < 0 || hw >= hwCh) return;
                 for (int f = 0; f < audioFrames; f++)
-                    hwBuf[(preFrames + f) * hwCh + env] += file.Samples[(inFrame + f) * fileCh + srcCh] * gain[f];
-                audioHwChannels.Add(env);
+                    hwBuf[(preFrames + f) * hwCh + hw] += file.Samples[(inFrame + f) * fileCh + srcCh] * gain[f];
+                audioHwChannels.Add(hw);
             }
         }
 

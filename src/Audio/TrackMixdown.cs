@@ -95,21 +95,21 @@ public static class TrackMixdown
       {
         // パンありは偶数/奇数チャンネルをそれぞれパワー合算、
         // なしは単純加算（全セグメントがモノ素材なら L/R 両方に -3dB で置く）
-        bool hasPan0 = track.PanKeyframes.Count > 0;
+        bool hasPan = track.PanKeyframes.Count > 0;
         // Only pan-less tracks whose every segment is mono are spread to both sides.
-        bool collapseSingleChannel = !hasPan0 && segments.All(s => probeChannels(s.FilePath) == 1);
+        bool collapseSingleChannel = !hasPan && segments.All(s => probeChannels(s.FilePath) == 1);
         for (int f = 0; f < n; f++)
         {
           int src = f * hw;
           float l = 0, r = 0;
-          if (hasPan0)
+          if (hasPan)
           {
             double l2 = 0, r2 = 0, lt = 0, rt = 0;
             for (int c = 0; c < hw; c++)
             {
-              float s2 = raw[src + c];
-              if ((c & 1) == 0) { lt += s2; l2 += s2 * s2; }
-              else { rt += s2; r2 += s2 * s2; }
+              float sample = raw[src + c];
+              if ((c & 1) == 0) { lt += sample; l2 += sample * sample; }
+              else { rt += sample; r2 += sample * sample; }
             }
             // Sums energy on even/odd channels and keeps the sign of the plain sum; 0.5 and 0.5
             // give 0.707 rather than 1.0.

@@ -351,17 +351,17 @@ internal static class TrackExporter
             // The added WAV is 32-bit float stereo, 8 bytes per frame; for example 96,000 data
             // bytes are 12,000 frames, or 0.25 s at 48 kHz.
             long length = _added.Length / 8;
-            long start2 = Math.Max(from, page.AddedAt);
-            long end2 = Math.Min(to, page.AddedAt + length);
-            if (end2 <= start2) return;
-            int byteCount = (int)(end2 - start2) * 8;
+            long addedStart = Math.Max(from, page.AddedAt);
+            long addedEnd = Math.Min(to, page.AddedAt + length);
+            if (addedEnd <= addedStart) return;
+            int byteCount = (int)(addedEnd - addedStart) * 8;
             if (_bytes.Length < byteCount) _bytes = new byte[byteCount];
             // Position is set from the page offset before every read, so reads do not have to
             // follow on from each other.
-            _added.Position = (start2 - page.AddedAt) * 8;
+            _added.Position = (addedStart - page.AddedAt) * 8;
             _added.ReadExactly(_bytes, 0, byteCount);
             var added = MemoryMarshal.Cast<byte, float>(_bytes.AsSpan(0, byteCount));
-            int destination = (int)(start2 - from) * 2;
+            int destination = (int)(addedStart - from) * 2;
             for (int i = 0; i < added.Length; i++) target[destination + i] += added[i] * page.AddedGain;
         }
 

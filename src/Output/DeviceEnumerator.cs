@@ -47,11 +47,11 @@ public static class DeviceEnumerator
         {
             // ch 数はドライバを開いて取得し、成功した値はキャッシュする。
             // 使用中のドライバはキャッシュ値のみ使う。
-            var out_ = GetAsioOutputChannels(driver);
+            var channels = GetAsioOutputChannels(driver);
             // Drivers that fail to open or report no outputs are left out of the list entirely.
-            if (out_ is null or <= 0) continue;
+            if (channels is null or <= 0) continue;
             devices.Add(new OutputDevice(id++,
-                DisplayName(driver, OutputBackend.Asio, out_.Value), out_.Value,
+                DisplayName(driver, OutputBackend.Asio, channels.Value), channels.Value,
                 OutputBackend.Asio, driver));
         }
 

@@ -290,11 +290,10 @@ public sealed class InputRecorder
         }
         if (captured is not null && sinks is not null)
         {
-            var cap = captured;
             _writeQueue.Add(() =>
             {
                 foreach (var s in sinks)
-                    if (s.Ch >= 1 && s.Ch <= cap.Length) s.Append(cap[s.Ch - 1]);
+                    if (s.Ch >= 1 && s.Ch <= captured.Length) s.Append(captured[s.Ch - 1]);
             });
         }
     }

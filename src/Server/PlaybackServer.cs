@@ -146,9 +146,9 @@ public sealed class PlaybackServer
         // the later steps still run.
         try { _recorder.Stop(); }
         catch (Exception ex) { Log.D($"[Server] 録音の停止に失敗しました: {ex.Message}"); }
-        foreach (var pair in _sessions.Values)
+        foreach (var server in _sessions.Values)
         {
-            try { pair.Session.Stop(); }
+            try { server.Session.Stop(); }
             catch (Exception ex) { Log.D($"[Server] セッション停止に失敗しました: {ex.Message}"); }
         }
 

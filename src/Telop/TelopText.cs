@@ -35,7 +35,7 @@ public static class TelopText
             }
         }
         var ruby = new List<Ruby>();
-        var lastSuffix = 0; // 直前のルビまでの親文字数
+        var lastRubyEnd = 0; // 直前のルビまでの親文字数
         var rest = Characters(line);
         for (var i = 0; i < rest.Count;)
         {
@@ -57,7 +57,7 @@ public static class TelopText
                 {
                     var start = explicitStart ?? baseChars.Count;
                     if (explicitStart is null)
-                        while (start > lastSuffix && IsKanji(baseChars[start - 1])) start--;
+                        while (start > lastRubyEnd && IsKanji(baseChars[start - 1])) start--;
                     // If no base character would be covered, the brackets are kept as ordinary
                     // text.
                     if (start < baseChars.Count)
@@ -65,7 +65,7 @@ public static class TelopText
                         var text = string.Concat(rest.GetRange(i + 1, close - i - 1));
                         // End is exclusive; Start and End index baseChars, which excludes markup.
                         ruby.Add(new(start, baseChars.Count, text));
-                        lastSuffix = baseChars.Count;
+                        lastRubyEnd = baseChars.Count;
                         explicitStart = null;
                         i = close + 1;
                         continue;
