@@ -171,10 +171,10 @@ public static class MeterAnalyzer
             var amplitude = (float)Math.Sqrt(sumOfSquares[ch] / frames);
             rms[ch] = amplitude > SilenceFloor
                 ? 20f * MathF.Log10(amplitude)
-                : -120f;
+                : FadeCurve.SilenceDb;
 
             var p = peak[ch];
-            peakDb[ch] = p > SilenceFloor ? 20f * MathF.Log10(p) : -120f;
+            peakDb[ch] = p > SilenceFloor ? 20f * MathF.Log10(p) : FadeCurve.SilenceDb;
         }
 
         float? correlation = null;

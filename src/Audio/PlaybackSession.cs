@@ -30,7 +30,7 @@ public sealed class PlaybackSession
     get => _masterGainDb;
     // Values outside -60..+12 dB are clamped, so MasterGainLinear stays between about 0.001 and
     // 3.98.
-    set => _masterGainDb = Math.Clamp(value, -60f, 12f);
+    set => _masterGainDb = Math.Clamp(value, AudioTrack.MinGainDb, AudioTrack.MaxGainDb);
   }
   /// <summary>マスターゲインをリニア倍率に変換したもの</summary>
   public float MasterGainLinear => MathF.Pow(10f, _masterGainDb / 20f);

@@ -133,9 +133,8 @@ public static class OfflineCommands
         var stereo = !string.Equals(spec.Channels, "multi", StringComparison.OrdinalIgnoreCase); // 既定 stereo
         var bitDepth = spec.BitDepth ?? 24;                                                      // 既定 24
         var mixed = MixTracks(mix, stereo, reader, probeChannels);
-        // The 48 kHz value is used only to label the WAV and compute the duration. It assumes
-        // TrackMixdown.Mix output is already at this rate.
-        const int outSr = 48000;
+        // TrackMixdown.Mix renders at its own rate; that rate labels the WAV and gives the duration.
+        const int outSr = (int)TrackMixdown.SampleRate;
         var peak = 0f;
         // Only Frames*Channels samples are scanned, because the Samples array may be longer than
         // the valid data.

@@ -594,7 +594,7 @@ public sealed class PlaybackServer
     private void OpenDevice(int deviceId)
     {
         var device = DeviceEnumerator.Resolve(DeviceEnumerator.List(), deviceId);
-        var (output, mixer) = AudioOutputFactory.OpenWithMixer(device, 48000d);
+        var (output, mixer) = AudioOutputFactory.OpenWithMixer(device, AudioOutputFactory.DefaultSampleRate);
         output.DeviceLost += OnDeviceLost;
         _output = output;
         _mixer = mixer;
@@ -667,7 +667,7 @@ public sealed class PlaybackServer
         // 0.
         var channels = Math.Max(1, Format.ChannelCount);
         var silent = new float[channels];
-        Array.Fill(silent, -120f);
+        Array.Fill(silent, FadeCurve.SilenceDb);
         EmitMeter("master-meter", session, null, new MeterInfo(silent, silent, channels >= 2 ? 0f : null));
     }
 
