@@ -2,7 +2,6 @@ using System.Text.Json;
 using NAudio.Wave;
 using StageMaster.Audio;
 using StageMaster.Server;
-using NAudioMediaFoundationReader = NAudio.Wave.MediaFoundationReader;
 
 namespace StageMaster.Cli;
 
@@ -42,7 +41,7 @@ public static class OfflineCommands
         {
             throw new EngineException(EngineErrorKind.InOutReversed, "invalid range");
         }
-        using var reader = new NAudioMediaFoundationReader(input); // 再生と同じく MF で映像入り素材から抜く
+        using var reader = new MediaFoundationReader(input); // 再生と同じく MF で映像入り素材から抜く
         var sr = reader.WaveFormat.SampleRate;
         var ch = reader.WaveFormat.Channels;
         var provider = reader.ToSampleProvider();
@@ -172,7 +171,7 @@ public static class OfflineCommands
 
     private static int ProbeChannels(string path)
     {
-        using var reader = new NAudio.Wave.AudioFileReader(path);
+        using var reader = new AudioFileReader(path);
         return reader.WaveFormat.Channels;
     }
 
