@@ -11,7 +11,7 @@ namespace StageMaster.Audio;
 public sealed class TrackPlayer
 {
   /// <summary>メーター通知間隔（フレーム。約 33ms）</summary>
-  public const int MeterIntervalFrames = 1600;
+  public const int MeterIntervalFrames = MeterAccumulator.IntervalFrames;
 
   public AudioTrack Track { get; }
   /// <summary>メーター値の受け取り先（描画スレッドから呼ばれる）。蓄積状態は MeterAccumulator</summary>
